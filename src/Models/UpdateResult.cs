@@ -1,0 +1,8 @@
+namespace PixiWarsLauncher.Models;
+
+public class UpdateResult
+{
+    public bool UpdateAvailable { get; set; }
+    public string ServerVersion { get; set; } = "";
+    public string Status { get; set; } = "";
+}

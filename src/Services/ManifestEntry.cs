@@ -1,0 +1,5 @@
+namespace PixiWarsLauncher.Services;
+
+internal class ManifestEntry
+{
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+using PixiWarsLauncher.Models;
+
+namespace PixiWarsLauncher.Services;
+
+public static class UpdateService
+{
+    public static async Task<UpdateResult> CheckForUpdatesAsync()
+    {
+        UpdateResult result = new();
+
+        try
+        {
+            using HttpClient client = new();
+
+            string serverVersion =
+                (await client.GetStringAsync(
+                    "https://game-cdn.example/downloads/latest.txt"))
+                .Trim();
+
+            result.ServerVersion = serverVersion;
+
+            if (serverVersion == VersionService.LocalVersion)
+            {
+                result.UpdateAvailable = false;
+                result.Status = "Status: Spiel aktuell";
+            }
+            else
+            {
+                result.UpdateAvailable = true;
+                result.Status = $"Update verfügbar ({serverVersion})";
+            }
+
+            return result;
+        }
+        catch (Exception ex)
+        {
+            result.UpdateAvailable = false;
+            result.Status = "Status: Fehler (" + ex.Message + ")";
+
+            return result;
+        }
+    }
+}
