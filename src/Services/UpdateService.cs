@@ -22,7 +22,7 @@ public static class UpdateService
 
             result.ServerVersion = serverVersion;
 
-            if (serverVersion == VersionService.LocalVersion)
+            if (serverVersion == VersionService.GetLocalGameVersionRaw())
             {
                 result.UpdateAvailable = false;
                 result.Status = "Status: Spiel aktuell";
