@@ -39,7 +39,7 @@ public static class HashService
         using var client = new HttpClient();
 
         string url =
-            $"https://game-cdn.example/downloads/{version}/hashes.txt";
+            $"{ServerSettings.DownloadUrl}/{version}/hashes.txt";
 
         string content =
             await client.GetStringAsync(url);

@@ -14,7 +14,7 @@ public static class ManifestService
         string version)
     {
         string url =
-            $"https://game-cdn.example/downloads/{version}/manifest.txt";
+            $"{ServerSettings.DownloadUrl}/{version}/manifest.txt";
 
         string manifestText =
             await httpClient.GetStringAsync(url);

@@ -110,7 +110,7 @@ public static class PatchService
                 try
                 {
                     string url =
-                        "https://game-cdn.example/downloads/" +
+                        ServerSettings.DownloadUrl + "/" +
                         latestVersion + "/" +
                         relativePath;
 
@@ -188,7 +188,7 @@ public static class PatchService
         Action<double, string>? progressCallback)
     {
         string url =
-            $"https://game-cdn.example/downloads/{version}/{relativePath}";
+            $"{ServerSettings.DownloadUrl}/{version}/{relativePath}";
 
         string localPath =
             Path.Combine(

@@ -17,7 +17,7 @@ public static class UpdateService
 
             string serverVersion =
                 (await client.GetStringAsync(
-                    "https://game-cdn.example/downloads/latest.txt"))
+                    $"{ServerSettings.DownloadUrl}/latest.txt"))
                 .Trim();
 
             result.ServerVersion = serverVersion;

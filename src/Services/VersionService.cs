@@ -70,7 +70,7 @@ public static class VersionService
         try
         {
             string version =
-                (await httpClient.GetStringAsync("https://game-cdn.example/downloads/latest.txt"))
+                (await httpClient.GetStringAsync($"{ServerSettings.DownloadUrl}/latest.txt"))
                 .Trim();
 
             return NormalizeVersion(version);
