@@ -19,14 +19,14 @@ public sealed class GameCdn : IDisposable
     public GameCdn(string folder, string version, int port = 0)
     {
         var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
-            .ToDictionary(file => Path.GetRelativePath(folder, file).Replace('\\', '/'));
+            .ToDictionary(file => Path.GetRelativePath(folder, file).Replace('\\', '/'), File.ReadAllBytes);
 
         responses["latest.txt"] = Encoding.UTF8.GetBytes(version);
         responses[$"{version}/hashes.txt"] = Encoding.UTF8.GetBytes(string.Join("\n", files.Select(
-            f => $"{f.Key}|{Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(f.Value)))}")));
+            f => $"{f.Key}|{Convert.ToHexStringLower(SHA256.HashData(f.Value))}")));
         responses[$"{version}/manifest.txt"] = Encoding.UTF8.GetBytes(string.Join("\n", files.Keys));
         foreach (var file in files)
-            responses[$"{version}/{file.Key}"] = File.ReadAllBytes(file.Value);
+            responses[$"{version}/{file.Key}"] = file.Value;
 
         if (port == 0)
         {
